@@ -441,7 +441,7 @@ namespace ECFDllVB6
 
             // Usamos API pública que ACEPTA URLs largas
             var url =
-                "https://api.qrserver.com/v1/create-qr-code/?size=300x300&data=" +
+                (Environment.GetEnvironmentVariable("QR_API_URL") ?? "https://api.qrserver.com/v1/create-qr-code/") + "?size=300x300&data=" +
                 Uri.EscapeDataString(texto);
 
             using (var wc = new WebClient())
