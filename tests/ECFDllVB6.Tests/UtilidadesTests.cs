@@ -1,6 +1,9 @@
 using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using System.Xml;
 using ECFDllVB6;
 using Xunit;
@@ -16,6 +19,7 @@ namespace ECFDllVB6.Tests
 
         public void Dispose()
         {
+            Environment.SetEnvironmentVariable("QR_API_URL", null);
             Directory.Delete(carpeta, true);
         }
 
@@ -116,6 +120,87 @@ namespace ECFDllVB6.Tests
             Assert.StartsWith("https://ecf.dgii.gov.do/certecf/ConsultaTimbre?RncEmisor=130000001&ENCF=E430000000003&", util.GenerarQr(Firmado("E430000000003")));
             Assert.Equal("https://consulta-ncf.example/consultaNCF.php?ncf=B0100000004", util.GenerarQr(Firmado("B0100000004")));
             Assert.Equal("https://fc.dgii.gov.do/certecf/consultatimbrefc?", util.GenerarQr(Path.Combine(carpeta, "no.xml")));
+        }
+
+        // ============================================================
+        // EnviarXml / GenerarQRImagen contra un servidor local
+        // ============================================================
+        private static int PuertoLibre()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int puerto = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return puerto;
+        }
+
+        // Atiende una petición con el estado y cuerpo dados; devuelve Authorization, ruta, parámetro data y cuerpo recibidos
+        private static string[] Atender(int estado, byte[] respuesta, Action<string> llamada)
+        {
+            string url = "http://127.0.0.1:" + PuertoLibre() + "/";
+            var listener = new HttpListener();
+            listener.Prefixes.Add(url);
+            listener.Start();
+            try
+            {
+                var tarea = Task.Run(() =>
+                {
+                    var ctx = listener.GetContext();
+                    string cuerpo = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                    ctx.Response.StatusCode = estado;
+                    ctx.Response.OutputStream.Write(respuesta, 0, respuesta.Length);
+                    ctx.Response.Close();
+                    return new[] { ctx.Request.Headers["Authorization"], ctx.Request.Url.AbsolutePath, ctx.Request.QueryString["data"], cuerpo };
+                });
+                llamada(url);
+                return tarea.Result;
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
+        [Fact]
+        public void EnviarXml_EnviaTokenYArchivo_DevuelveRespuesta()
+        {
+            string ruta = Archivo(Firmado(), "E310000000001.xml"), respuesta = null;
+            var peticion = Atender(200, Encoding.UTF8.GetBytes("{\"trackId\":\"t1\"}"),
+                url => respuesta = util.EnviarXml(ruta, url + "recepcion", "secreto"));
+
+            Assert.Equal("{\"trackId\":\"t1\"}", respuesta);
+            Assert.Equal("Bearer secreto", peticion[0]);
+            Assert.Equal("/recepcion", peticion[1]);
+            Assert.Contains("Content-Disposition: form-data; name=\"xml\"; filename=\"E310000000001.xml\"\r\n", peticion[3]);
+            Assert.Contains(Firmado(), peticion[3]);
+        }
+
+        [Fact]
+        public void EnviarXml_ErroresDevuelvenTexto()
+        {
+            string ruta = Archivo(Firmado()), respuesta = null;
+            Atender(401, Encoding.UTF8.GetBytes("{\"error\":\"token\"}"), url => respuesta = util.EnviarXml(ruta, url, "malo"));
+            Assert.Equal("{\"error\":\"token\"}", respuesta);
+
+            Assert.Equal("ERROR: El archivo XML no existe", util.EnviarXml(Path.Combine(carpeta, "no.xml"), "http://127.0.0.1:1/", "t"));
+            Assert.Equal("ERROR: DGII cerró la conexión", util.EnviarXml(ruta, "http://127.0.0.1:" + PuertoLibre() + "/", "t"));
+        }
+
+        [Fact]
+        public void QrImagen_DescargaDelServicioConfigurado()
+        {
+            string ruta = Path.Combine(carpeta, "qr.png");
+            byte[] png = { 0x89, 0x50, 0x4E, 0x47, 1, 2, 3 };
+            var peticion = Atender(200, png, url =>
+            {
+                Environment.SetEnvironmentVariable("QR_API_URL", url + "v1/create-qr-code/");
+                util.GenerarQRImagen("https://x.do/a?b=1&c=ñ", ruta);
+            });
+
+            Assert.Equal("/v1/create-qr-code/", peticion[1]);
+            Assert.Equal("https://x.do/a?b=1&c=ñ", peticion[2]);
+            Assert.Equal(png, File.ReadAllBytes(ruta));
+            Assert.Equal("Texto QR vacío", Assert.Throws<Exception>(() => util.GenerarQRImagen(" ", ruta)).Message);
         }
     }
 }
