@@ -348,7 +348,7 @@ namespace ECFDllVB6
                 string fechaFirma = doc.SelectSingleNode("//*[local-name()='FechaHoraFirma']")?.InnerText ?? "";
 
                 // CodigoSeguridad (VB6-safe)
-                string firma = doc.SelectSingleNode("//*[local-name()='SignatureValue']")?.InnerText ?? "";
+                string firma = (doc.SelectSingleNode("//*[local-name()='CodigoSeguridadeCF']") ?? doc.SelectSingleNode("//*[local-name()='SignatureValue']"))?.InnerText ?? "";
                 string codigoSeg = firma.Length >= 6 ? firma.Substring(0, 6) : "";
 
                 // ----------------------------------------

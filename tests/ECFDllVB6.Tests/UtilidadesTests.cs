@@ -110,6 +110,8 @@ namespace ECFDllVB6.Tests
                 "&ENCF=E310000000001&FechaEmision=01-12-2026&MontoTotal=1500.50&FechaFirma=01-12-2026%2010%3A20%3A30&CodigoSeguridad=AbC%2BdE";
             Assert.Equal(esperado, util.GenerarQr(Archivo(Firmado())));
             Assert.Equal(esperado, util.GenerarQr(Firmado()));
+            // El resumen RFCE no trae fecha de firma, pero sí CodigoSeguridadeCF
+            Assert.EndsWith("&FechaFirma=&CodigoSeguridad=AbC%2BdE", util.GenerarQr(util.GenerarResumen(Archivo(Firmado()))));
         }
 
         [Fact]
