@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Net;
 using System.Text;
-using System.Net.Security;
 using System.Runtime.InteropServices;
 using System.Xml;
 using System.Collections.Generic;
