@@ -288,7 +288,7 @@ namespace ECFDllVB6
                 using (var stream = req.GetRequestStream())
                     stream.Write(postData, 0, postData.Length);
 
-                using (var response = (HttpWebResponse)req.GetResponse())
+                using (var response = req.GetResponse())
                 using (var reader = new StreamReader(response.GetResponseStream()))
                     return reader.ReadToEnd();
             }
